@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace BrowserSeguro;
+
+public sealed partial class MainWindow : Window
+{
+}
