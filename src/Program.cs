@@ -29,8 +29,8 @@ namespace BrowserSeguro
             }
             void Sample(string label) => memorySamples.Add(new { label });
             bool UrlVisible() => address.IsVisible && address.ActualWidth > 0 && address.Text.Length > 0;
-            void GoBack() => backButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            void GoForward() => forwardButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            void GoBack() => backButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            void GoForward() => forwardButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             void PressKey(Key key) => address.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(address), Environment.TickCount, key)
             {
                 RoutedEvent = Keyboard.PreviewKeyDownEvent
@@ -147,7 +147,7 @@ namespace BrowserSeguro
                 void PageReloaded(object? sender, CoreWebView2NavigationCompletedEventArgs e) => reloaded.TrySetResult(e.IsSuccess);
                 core.NavigationCompleted += PageReloaded;
                 int blockedBeforeReload = blockedRequests;
-                Descendants(root).OfType<Button>().Single(b => b.ToolTip as string == "Atualizar página").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                Descendants(root).OfType<Button>().Single(b => b.ToolTip as string == "Atualizar página").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 bool reloadedOk = await reloaded.Task.WaitAsync(TimeSpan.FromSeconds(20));
                 Check(reloadedOk && !SiteBlocked && status.Text.Length == 0, "reload of an allowed page does not show a blocked request warning");
                 core.NavigationCompleted -= PageReloaded;
@@ -485,7 +485,7 @@ namespace BrowserSeguro
                 Check(tabs.Count == 1 && activeTab == 0 && ReferenceEquals(browser.CoreWebView2, secondaryTab),
                     "closing an inactive tab preserves the active WebView");
                 int ownedWindowsBeforeTabAdd = OwnedWindows.Count;
-                Descendants(root).OfType<Button>().Single(b => b.ToolTip as string == "Nova guia").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                Descendants(root).OfType<Button>().Single(b => b.ToolTip as string == "Nova guia").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 for (int i = 0; i < 100 && (browser?.CoreWebView2 is null || ReferenceEquals(browser.CoreWebView2, secondaryTab)); i++) await Task.Delay(100);
                 Check(tabs.Count == 2 && activeTab == 1 && browser?.CoreWebView2 is not null &&
                     OwnedWindows.Count == ownedWindowsBeforeTabAdd,
@@ -567,7 +567,7 @@ namespace BrowserSeguro
                     using var settingsImage = File.Create(Path.Combine(output, "windows-settings-" + size.Width + ".png")); settingsEncoder.Save(settingsImage);
                 }
                 Check(browser.CoreWebView2.Profile.IsInPrivateModeEnabled, "abrir e redimensionar configurações preserva a WebView e o perfil");
-                Descendants(embedded).OfType<Button>().Single(b => b.ToolTip as string == "Voltar à navegação").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                Descendants(embedded).OfType<Button>().Single(b => b.ToolTip as string == "Voltar à navegação").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 Check(browser.CoreWebView2 == preservedSettingsCore && browser.Visibility == Visibility.Visible &&
                     await preservedSettingsCore.ExecuteScriptAsync("document.body.dataset.settingsPreserved") == "\"kept\"",
                     "closing embedded settings restores the same WebView and page state");
@@ -578,7 +578,7 @@ namespace BrowserSeguro
                 TextBox homeUrl = Descendants(embeddedSettings).OfType<TextBox>().Single(t => t.ToolTip as string == "Endereço HTTPS da página inicial");
                 homeUrl.Text = "https://example.com/saved-home?view=portal";
                 Descendants(embeddedSettings).OfType<Button>().Single(static b => string.Equals(b.Content as string, "Salvar", StringComparison.Ordinal))
-                    .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    .RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 Check(library.Preferences.HomePage == homeUrl.Text, "home settings Save button updates preference");
                 using (var saved = JsonDocument.Parse(Vault.Transform(File.ReadAllBytes(LibraryFile), false)))
                     Check(saved.RootElement.GetProperty("Preferences").GetProperty("HomePage").GetString() == homeUrl.Text,
@@ -592,7 +592,7 @@ namespace BrowserSeguro
                 ShowSettings(); embeddedSettings.Select("Inicialização"); embeddedSettings.UpdateLayout();
                 Descendants(embeddedSettings).OfType<TextBox>().Single(t => t.ToolTip as string == "Endereço HTTPS da página inicial").Text = "www.google.com.br";
                 Descendants(embeddedSettings).OfType<Button>().Single(static b => string.Equals(b.Content as string, "Salvar", StringComparison.Ordinal))
-                    .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    .RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 using (var saved = JsonDocument.Parse(Vault.Transform(File.ReadAllBytes(LibraryFile), false)))
                     Check(saved.RootElement.GetProperty("Preferences").GetProperty("HomePage").GetString() == "https://www.google.com.br/",
                         "Google Brasil home persists after normalizing scheme");
@@ -610,7 +610,7 @@ namespace BrowserSeguro
                 state = null; personalProfile = true; requireLocalPassword = false;
                 ShowSettings();
                 Button toolbarHome = Descendants(root).OfType<Button>().Single(b => b.ToolTip as string == "Página inicial");
-                await RunAndCaptureAsync(() => toolbarHome.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)));
+                await RunAndCaptureAsync(() => toolbarHome.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)));
                 Check(embeddedSettings == null && browser.Visibility == Visibility.Visible &&
                     browser.CoreWebView2.Source == library.Preferences.HomePage,
                     "actual toolbar Home opens saved page with no local credential in password-free personal profile");
@@ -626,7 +626,7 @@ namespace BrowserSeguro
                 historyView.Search.Text = "exemplo"; historyPage.UpdateLayout();
                 Check(!Descendants(historyView).OfType<TextBlock>().Any(t => t.Text == "Vídeo" || t.Text.Contains("token=private")),
                     "history search filters titles and conceals URL query strings");
-                Descendants(historyView).OfType<Button>().Single(b => b.ToolTip as string == "Remover do histórico").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                Descendants(historyView).OfType<Button>().Single(b => b.ToolTip as string == "Remover do histórico").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 Check(library.History.Count == 1 && historyPage.IsVisible, "removing a history entry preserves the window and filter");
                 historyView.Search.Clear();
                 foreach (var size in new[] { new { Width = 960.0, Height = 680.0 }, new { Width = 640.0, Height = 500.0 }, new { Width = 320.0, Height = 300.0 } })
@@ -650,7 +650,7 @@ namespace BrowserSeguro
                 string originalProfileName = library.Profile.Name;
                 var editor = CreateProfileEditor(); editor.Show(); editor.UpdateLayout();
                 Descendants(editor).OfType<TextBox>().First().Text = "Não salvar";
-                Descendants(editor).OfType<Button>().Single(b => b.ToolTip as string == "Cancelar").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                Descendants(editor).OfType<Button>().Single(b => b.ToolTip as string == "Cancelar").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 Check(library.Profile.Name == originalProfileName, "canceling profile customization preserves saved identity");
                 editor = CreateProfileEditor(); editor.Show(); editor.UpdateLayout();
                 TextBox[] profileFields = Descendants(editor).OfType<TextBox>().ToArray();
@@ -717,7 +717,7 @@ namespace BrowserSeguro
                         Check(Descendants(tabsManager).OfType<TextBox>().All(field => field.Height == 34 && field.Width == 200),
                             "tab group inputs stay compact instead of spanning the page");
                         Descendants(tabsManager).OfType<TextBox>().First().Text = "Trabalho";
-                        Descendants(tabsManager).OfType<Button>().First(button => button.Content as string == "Salvar grupo").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                        Descendants(tabsManager).OfType<Button>().First(button => button.Content as string == "Salvar grupo").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                         Check(tabs[0].Group == "Trabalho", "compact tab manager saves the group for the selected row");
                         Sample("windows-compact-tabs");
                     }
@@ -788,7 +788,7 @@ namespace BrowserSeguro
                 Check(!Descendants(content).OfType<PasswordInput>().Any() &&
                     Descendants(content).OfType<Button>().Any(b => b.Tag as string == "temporary"), "temporary gate has no password field and offers password-free entry");
                 Sample("windows-temporary-access");
-                Descendants(content).OfType<Button>().Single(b => b.Tag as string == "temporary").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                Descendants(content).OfType<Button>().Single(b => b.Tag as string == "temporary").RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                 for (int i = 0; i < 100 && browser?.CoreWebView2 == null; i++) await Task.Delay(100);
                 Check(browser?.CoreWebView2 != null && state == temporaryState &&
                     !ActivePolicy.Allows("https://outside.invalid"),
@@ -846,7 +846,7 @@ namespace BrowserSeguro
                     bitmap.Render(notice);
                     var encoder = new PngBitmapEncoder(); encoder.Frames.Add(BitmapFrame.Create(bitmap));
                     using (var image = File.Create(Path.Combine(output, "update-dialog-" + (light ? "light" : "dark") + "-" + width + ".png"))) encoder.Save(image);
-                    notice.LaterButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    notice.LaterButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                     Check(!notice.IsVisible && !installRequested, "postponing update closes dialog without triggering installation");
 
                     var available = UpdateReadyWindow.Notice("Você está atualizado",
@@ -859,7 +859,7 @@ namespace BrowserSeguro
                     availableBitmap.Render(available);
                     var availableEncoder = new PngBitmapEncoder(); availableEncoder.Frames.Add(BitmapFrame.Create(availableBitmap));
                     using (var image = File.Create(Path.Combine(output, "update-status-" + (light ? "light" : "dark") + "-" + width + ".png"))) availableEncoder.Save(image);
-                    available.InstallButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    available.InstallButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
                     Check(!available.IsVisible, "up-to-date confirmation only closes the notice");
                 }
                 File.WriteAllText(Path.Combine(output, "windows-ui-test.json"), JsonSerializer.Serialize(new { tests = checks.Count, checks }, new JsonSerializerOptions { WriteIndented = true }));
