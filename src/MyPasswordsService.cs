@@ -1,0 +1,6 @@
+namespace BrowserSeguro;
+
+internal sealed class MyPasswordsService
+{
+    internal const int MinimumMasterLength = 9;
+}
