@@ -91,7 +91,7 @@ namespace BrowserSeguro
                 var bypass = new StackPanel { MaxWidth = 440, Margin = new Thickness(24) };
                 bypass.Children.Add(Text("Browser Seguro · Desenvolvimento"));
                 bypass.Children.Add(Text("Senha local temporariamente desativada. As políticas da empresa continuam em vigor."));
-                bypass.Children.Add(Button("Continuar sem senha", async (_, _) => { requireLocalPassword = false; status.Text = "Abrindo pelas políticas configuradas..."; await OpenBrowser(); }));
+                bypass.Children.Add(Button("Continuar sem senha", async (_, _) => { requireLocalPassword = false; status.Text = "Abrindo pelas políticas configuradas..."; await OpenBrowser(); }).With(b => b.Tag = "temporary"));
                 bypass.Children.Add(Button("Reativar senha de acesso", (_, _) => RestoreLocalPassword()));
                 SetGate(new ScrollViewer { Content = bypass, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
                 status.Text = "";
@@ -119,7 +119,7 @@ namespace BrowserSeguro
                     // is reported even when both entries match.
                     if (value.Length < MyPasswordsService.MinimumMasterLength) status.Text = $"A senha de acesso deve ter pelo menos {MyPasswordsService.MinimumMasterLength} caracteres.";
                     else if (value != confirm.Value) status.Text = "As senhas de acesso não coincidem.";
-                    else try { new SecurityStore().Create(value); requireLocalPassword = true; Lock(); } catch { status.Text = "Não foi possível criar a proteção. Tente novamente."; }
+                    else try { new SecurityStore().Create(value); state = Vault.Load(personalProfile); requireLocalPassword = true; Lock(); } catch { status.Text = "Não foi possível criar a proteção. Tente novamente."; }
                 }
                 else
                 {
@@ -134,6 +134,7 @@ namespace BrowserSeguro
             {
                 if (state != null) panel.Children.Add(Button("Esqueci minha senha", (_, _) => status.Text = "Procure o suporte técnico para redefinir o acesso."));
                 if (remote.Current == null || remote.Current.Pending || remote.Current.Revoked) panel.Children.Add(Text(remote.Current == null ? "Aguardando registro automático no painel." : remote.Current.Pending ? "Aguardando aprovação no painel." : "Vínculo revogado. Procure o administrador."));
+                if (!personalProfile && (remote.Current == null || remote.Current.Revoked)) panel.Children.Add(Button("Vincular com código", (_, _) => new EnrollmentWindow(remote, Gate) { Owner = this }.ShowDialog()));
             }
             var gateCard = new Border { Child = panel, Background = (System.Windows.Media.Brush)Resources["PanelBrush"], CornerRadius = new CornerRadius(24), BorderBrush = (System.Windows.Media.Brush)Resources["LineBrush"], BorderThickness = new Thickness(1), MaxWidth = 520, Margin = new Thickness(12), HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Center };
             SetGate(new ScrollViewer { Content = gateCard, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
