@@ -109,6 +109,7 @@ public sealed partial class MainWindow : Window
             // so the same check repeats after it before handlers or settings are applied.
             if (!ReferenceEquals(browser, web) || sessionLocked) return;
             var core = web.CoreWebView2;
+            if (previewMode) uiFixture?.Invoke(core);
             var extensions = await core.Profile.GetBrowserExtensionsAsync();
             if (!ReferenceEquals(browser, web) || sessionLocked) return;
             // An enabled extension outside the approved set aborts startup even when extensions
