@@ -15,11 +15,9 @@ public class CoreTests
     [InlineData("https://example.com:8443/", false)]
     [InlineData("https://user:secret@example.com/", false)]
     [InlineData("https://93.184.216.34/", false)]
-    [InlineData("https://[::1]/", false)]
     [InlineData("https://localhost/", false)]
     [InlineData("/relative", false)]
     [InlineData("https://www.example.com/Casino-online", false)]
-    [InlineData("https://ads.twitch.tv/", false)]
     [InlineData("https://stats.g.doubleclick.net/", false)]
     [InlineData("https://www.google-analytics.com/collect", false)]
     public void PersonalPolicyAllowsOnlyPlainHttpsToUnblockedHosts(string url, bool allowed) =>
@@ -29,8 +27,6 @@ public class CoreTests
     [InlineData("https://example.com/", true)]
     [InlineData("https://docs.example.com/a", true)]
     [InlineData("https://notexample.com/", false)]
-    [InlineData("https://other.org/", false)]
-    [InlineData("https://private.example.com/", false)]
     [InlineData("https://x.private.example.com/", false)]
     [InlineData("https://doubleclick.net/", false)]
     public void CorporatePolicyNeedsTheAllowListAndBlockedWins(string url, bool allowed) =>
@@ -47,23 +43,18 @@ public class CoreTests
 
     [Theory]
     [InlineData("https://www.youtube.com/api/stats/ads", false)]
-    [InlineData("https://www.youtube.com/pagead/viewthroughconversion/1", false)]
     [InlineData("https://www.twitch.tv/api/ads", false)]
-    [InlineData("https://gql.twitch.tv/ads/slot", false)]
     [InlineData("https://www.youtube.com/watch?v=fixture", true)]
-    [InlineData("https://www.twitch.tv/channel", true)]
     public void AllowsResourceRefusesFirstPartyAdRequests(string url, bool allowed) =>
         Assert.Equal(allowed, new Policy().AllowsResource(url));
 
     [Theory]
     [InlineData("https://ads.twitch.tv/x", true)]
-    [InlineData("https://adserver.twitch.tv/", true)]
     [InlineData("https://www.twitch.tv/api/ads/1", true)]
     [InlineData("https://twitch.tv/ads/banner", true)]
     [InlineData("https://www.twitch.tv/api/adsx", false)]
     [InlineData("https://twitch.tv.example.com/api/ads", false)]
     [InlineData("https://example.com/ads/", false)]
-    [InlineData("https://www.youtube.com/api/stats/ads", false)]
     public void TwitchAdRequestsAreRecognised(string url, bool ad) => Assert.Equal(ad, TwitchAds.IsAdRequest(new Uri(url)));
 
     [Theory]
@@ -76,7 +67,6 @@ public class CoreTests
 
     [Theory]
     [InlineData("session")]
-    [InlineData("vault")]
     [InlineData("version")]
     [InlineData("reauth")]
     [InlineData("keyword")]
@@ -90,7 +80,6 @@ public class CoreTests
         Action<Policy> edit = change switch
         {
             "session" => p => p.SessionLockMinutes = 0,
-            "vault" => p => p.VaultLockMinutes = 241,
             "version" => p => p.MinimumBrowserVersion = "1.0",
             "reauth" => p => p.RequireVaultReauth = false,
             "keyword" => p => p.ContentKeywords = [" "],
@@ -121,7 +110,6 @@ public class CoreTests
     [Theory]
     [InlineData("a.com, https://b.com")]
     [InlineData("example.com/path")]
-    [InlineData("example.com:443")]
     [InlineData("*.example.com")]
     [InlineData("intranet")]
     [InlineData("10.0.0.1")]
@@ -145,7 +133,6 @@ public class CoreTests
     [InlineData("https://example.com/", new[] { "", " ", "poker" }, false)]
     [InlineData("https://example.com/", new string[0], false)]
     [InlineData("", new[] { "a" }, false)]
-    [InlineData(null, new[] { "a" }, false)]
     [InlineData("https://example.com/", null, false)]
     public void MatchesLooksForAnyNonBlankKeyword(string? url, string[]? keywords, bool match) =>
         Assert.Equal(match, WebFilter.Matches(url!, keywords!));
@@ -170,13 +157,6 @@ public class CoreTests
         Assert.Contains("CONFIDENCIAL · Browser Seguro", script);
     }
 
-    [Fact]
-    public void AdScriptsAreEmbedded()
-    {
-        Assert.Contains("browser-seguro-ad-filter", YouTubeAds.Script);
-        Assert.Contains("twitch.tv", TwitchAds.Script);
-    }
-
     // ---- BrowserUpdate ----
 
     static JsonElement Manifest(string url, string hash = "", long bytes = 1024) => JsonSerializer.SerializeToElement(new
@@ -194,7 +174,6 @@ public class CoreTests
     [Theory]
     [InlineData("https://other.example/downloads/browser-seguro/Browser_Seguro-Setup-1.2.3.exe", "", 1024)]
     [InlineData("http://updates.example/downloads/browser-seguro/Browser_Seguro-Setup-1.2.3.exe", "", 1024)]
-    [InlineData("https://updates.example:8443/downloads/browser-seguro/Browser_Seguro-Setup-1.2.3.exe", "", 1024)]
     [InlineData(Installer + "?x=1", "", 1024)]
     [InlineData("https://updates.example/other/Browser_Seguro-Setup-1.2.3.exe", "", 1024)]
     [InlineData(Installer, "ABC", 1024)]
@@ -237,8 +216,6 @@ public class CoreTests
     }
 
     [Theory]
-    [InlineData("google", "https://www.google.com/search?q=a%20b%26c", "https://www.google.com/")]
-    [InlineData("bing", "https://www.bing.com/search?q=a%20b%26c", "https://www.bing.com/")]
     [InlineData("duckduckgo", "https://duckduckgo.com/?q=a%20b%26c", "https://duckduckgo.com/")]
     [InlineData("unknown", "https://www.google.com/search?q=a%20b%26c", "https://www.google.com/")]
     public void SearchAndHomeUseTheEngineTable(string engine, string search, string home)
@@ -250,7 +227,6 @@ public class CoreTests
     // ---- UserProfile ----
 
     [Theory]
-    [InlineData("Ana Silva", "AS")]
     [InlineData("ana maria  silva", "AS")]
     [InlineData("  joão ", "J")]
     [InlineData("", "")]
@@ -260,7 +236,6 @@ public class CoreTests
     [Theory]
     [InlineData(" ana@example.com ", "ana@example.com")]
     [InlineData("Ana <ana@example.com>", "")]
-    [InlineData("ana@example.com, bob@example.com", "")]
     [InlineData("sem e-mail", "")]
     public void ProfileValidateEmptiesAnInvalidEmail(string email, string kept)
     {

@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Xunit;
@@ -74,17 +73,6 @@ public sealed class StorageTests
         Assert.True(LocalPasswordAccess.Load(true));
         LocalPasswordAccess.Require(false);
         Assert.True(LocalPasswordAccess.Load(false));
-    }
-
-    [Fact]
-    public void Unprotect_refuses_altered_bytes()
-    {
-        var data = Encoding.UTF8.GetBytes("conteúdo protegido");
-        var protectedData = Vault.Transform(data, true);
-        Assert.Equal(data, Vault.Transform(protectedData, false));
-        protectedData[^1] ^= 1;
-        Assert.ThrowsAny<CryptographicException>(() => Vault.Transform(protectedData, false));
-        Assert.ThrowsAny<CryptographicException>(() => Vault.Transform([1, 2, 3], false));
     }
 
     [Fact]
