@@ -120,6 +120,24 @@ public sealed partial class MainWindow : Window
                 var remove = Button("Remover", (_, _) => { library.Logins.Remove(login); SaveLibrary(); List(); });
                 Row(body, login.Origin + " · " + login.User, ActivePolicy.AllowAutofill ? [fill, remove] : [remove]);
             }
+            // A login is saved only from an allowed page outside private mode, under the page's
+            // origin, the form FillScript compares with location.origin.
+            if (!ActivePolicy.AllowPasswordSaving || incognito || !CanUsePage) return;
+            var origin = new Uri(browser!.CoreWebView2.Source).GetLeftPart(UriPartial.Authority);
+            body.Children.Add(Text("Salvar senha deste site").With(t => t.FontWeight = FontWeights.SemiBold));
+            body.Children.Add(new TextBlock { Text = "Usuário", Margin = new Thickness(8, 6, 8, 2) });
+            var user = new TextBox { MinHeight = 32, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 8, 4) };
+            body.Children.Add(user);
+            var secret = Password(body, "Senha");
+            body.Children.Add(Button("Salvar", (_, _) =>
+            {
+                if (secret.Value.Length == 0) { status.Text = "Digite a senha para salvar."; return; }
+                library.Logins.Add(new SiteLogin(origin, user.Text.Trim(), secret.Value));
+                secret.Clear();
+                SaveLibrary();
+                List();
+                status.Text = "Senha salva para " + origin + ".";
+            }));
         }
         if (ActivePolicy.RequireVaultReauth && !previewMode)
         {
