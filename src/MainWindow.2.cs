@@ -236,7 +236,7 @@ namespace BrowserSeguro
             finally { busy = false; }
         }
 
-        void RestoreLocalPassword() { try { LocalPasswordAccess.Require(personalProfile); requireLocalPassword = true; Lock(); } catch { status.Text = "Não foi possível reativar a senha. Tente novamente."; } }
+        void RestoreLocalPassword() { try { LocalPasswordAccess.Require(personalProfile); requireLocalPassword = true; if (sessionLocked) Gate(); else Lock(); } catch { status.Text = "Não foi possível reativar a senha. Tente novamente."; } }
 
         async Task SyncPolicy()
         {

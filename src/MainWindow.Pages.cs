@@ -273,6 +273,8 @@ public sealed partial class MainWindow : Window
         library.Profile = profile;
         SaveLibrary();
         refreshProfileAvatar?.Invoke();
+        // The new-tab page's card (its first child) was built with the old profile.
+        if (newTabSurface is not null) { newTabSurface.Children.RemoveAt(0); newTabSurface.Children.Insert(0, ProfileChoices()); }
         editor.Page.Close();
     }
 }

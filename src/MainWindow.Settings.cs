@@ -129,6 +129,7 @@ public sealed partial class MainWindow : Window
                 library.Preferences = new SettingsPreferences();
                 SaveLibrary();
                 ApplyAppearance();
+                SetZoom(library.Preferences.DefaultZoom);
                 dialog.Select("Redefinir configurações");
             })));
 

@@ -20,6 +20,8 @@ public sealed partial class MainWindow : Window
         }
         tabs.Add(BlankTab());
         activeTab = tabs.Count - 1;
+        // The blank tab shows no address or title of the previous page.
+        address.Clear(); Title = "Browser Seguro";
         // Not awaited: OpenBrowser replaces browser before its first await, so the new view is in
         // place when this returns, and a quick second call supersedes this one.
         _ = OpenBrowser();
