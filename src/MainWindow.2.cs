@@ -126,7 +126,7 @@ namespace BrowserSeguro
                     var store = new SecurityStore();
                     // A wrong password, or a null from Verify, leaves the gate in place; only
                     // exactly true opens the browser.
-                    if (store.Verify(value) == true) { requireLocalPassword = false; try { LocalPasswordAccess.Remove(personalProfile); } catch { } status.Text = "Abrindo..."; await OpenBrowser(); }
+                    if (store.Verify(value) == true) { status.Text = "Abrindo..."; await OpenBrowser(); }
                     else status.Text = "A senha de acesso não confere.";
                 }
             }));
