@@ -44,7 +44,7 @@ public sealed class Policy
   AllowCrossProfileTransfer=true
  };
  public bool AllowPersonalProfile { get; set; }
- internal Policy Personal()=>LocalPersonal();
+ internal Policy Personal(){var p=LocalPersonal();p.Allowed=PersonalAllowed;p.Blocked=PersonalBlocked;return p;}
  public bool AuditEnabled { get; set; }
  /// <summary>
  /// False for a relative or unparsable URL, so a null page never matches. Compares the punycode

@@ -33,6 +33,15 @@ public class CoreTests
         Assert.Equal(allowed, new Policy { Corporate = true, Allowed = ["example.com", "doubleclick.net"], Blocked = ["private.example.com"] }.Allows(url));
 
     [Fact]
+    public void PersonalProfileDerivedFromCorporateKeepsItsPersonalLists()
+    {
+        var personal = new Policy { Corporate = true, Allowed = ["example.com"], PersonalAllowed = ["personal.example"], PersonalBlocked = ["blocked.example"] }.Personal();
+        Assert.False(personal.Allows("https://www.blocked.example/"));
+        Assert.True(personal.Allows("https://other.example/"));
+        Assert.Equal(["personal.example"], personal.Allowed);
+    }
+
+    [Fact]
     public void AdAndTrackerHostsPassWhenTheirBlockingIsOff()
     {
         var policy = new Policy { BlockAds = false, BlockTrackers = false };
