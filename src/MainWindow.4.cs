@@ -1,7 +1,0 @@
-using System.Windows;
-
-namespace BrowserSeguro;
-
-public sealed partial class MainWindow : Window
-{
-}
