@@ -103,7 +103,7 @@ public sealed class Policy
  /// </summary>
  public bool AllowsResource(string url)=>Allows(url)&&(!BlockAds||(!YouTubeAds.IsAdRequest(new(url))&&!TwitchAds.IsAdRequest(new(url))));
  public void Validate()
- {int limit=100;foreach(var words in new[]{BlockedKeywords,ContentKeywords})if(words==null||words.Length>limit||words.Any(w=>string.IsNullOrWhiteSpace(w)||w.Length>80))throw new FormatException("Palavras-chave inválidas.");
+ {foreach(var words in new[]{BlockedKeywords,ContentKeywords})if(words==null||words.Length>100||words.Any(w=>string.IsNullOrWhiteSpace(w)||w.Length>80))throw new FormatException("Palavras-chave inválidas.");
   // Both lock timeouts must lie in 1..240 minutes and the version must be three dot-separated
   // numbers of up to four digits.
   if(SessionLockMinutes is<1 or>240||VaultLockMinutes is<1 or>240||!System.Text.RegularExpressions.Regex.IsMatch(MinimumBrowserVersion,@"^\d{1,4}\.\d{1,4}\.\d{1,4}$"))throw new FormatException("Intervalo ou versão mínima inválidos.");
@@ -115,8 +115,7 @@ public sealed class Policy
   // is rejected.
   if(AllowedExtensionIds==null||AllowedExtensionIds.Length>100||AllowedExtensionIds.Any(id=>!System.Text.RegularExpressions.Regex.IsMatch(id,"^[a-p]{32}$"))||(!BlockExtensions&&AllowedExtensionIds.Length==0))throw new FormatException("Informe IDs válidos de extensões aprovadas ou bloqueie todas.");
   AllowedExtensionIds=AllowedExtensionIds.Distinct().ToArray();
-  int limit2=200;
-  if(Allowed==null||Blocked==null||Allowed.Length>limit2||Blocked.Length>limit2)throw new FormatException("Política inválida.");
+  if(Allowed==null||Blocked==null||Allowed.Length>maximum||Blocked.Length>maximum)throw new FormatException("Política inválida.");
   // Rewrites the lists in normalised form, so serialising this object after Validate can differ
   // from its raw input.
   Allowed=Allowed.Select(Host).Distinct().ToArray();Blocked=Blocked.Select(WebFilter.Rule).Distinct().ToArray();
