@@ -49,16 +49,16 @@ internal static class PolicySignature
   var transportOrigin=new Uri(record.ServerUrl).GetLeftPart(UriPartial.Authority);
   // Maps the origin the client actually talks to onto the origin it expects in the signature;
   // unmapped origins must match themselves.
-  var transportOrigins=trust.TryGetProperty("transportOrigins",out var map)&&map.TryGetProperty(transportOrigin,out var expected)
+  var mappedOrigin=trust.TryGetProperty("transportOrigins",out var map)&&map.TryGetProperty(transportOrigin,out var expected)
    ? expected.GetString()
    : transportOrigin;
   // The signed origin must be the current server origin or one listed in previousOrigins.
-  var oldSigned=signedOrigin==trust.GetProperty("serverOrigin").GetString()||
+  var knownOrigin=signedOrigin==trust.GetProperty("serverOrigin").GetString()||
     (trust.TryGetProperty("previousOrigins",out var old)&&old.EnumerateArray().Any(v=>v.GetString()==signedOrigin));
   // Every field of the stored record must equal the signed value; a missing accountEmail only
   // matches an empty stored email. Policies are compared as serialised JSON, so property order and
   // defaults matter.
-  if((root.TryGetProperty("accountEmail",out var accountProperty)?accountProperty.GetString():"")!=record.AccountEmail||!oldSigned||transportOrigins!=signedOrigin||
+  if((root.TryGetProperty("accountEmail",out var accountProperty)?accountProperty.GetString():"")!=record.AccountEmail||!knownOrigin||mappedOrigin!=signedOrigin||
     root.GetProperty("schema").GetInt32()!=1||
     root.GetProperty("deviceId").GetString()!=record.DeviceId||root.GetProperty("tokenHash").GetString()!=hash||
     root.GetProperty("revision").GetInt32()!=record.Revision||
