@@ -41,8 +41,8 @@ public static class Program
         // Writes the sync result as JSON to the given file and exits without opening any window.
         if(args.Length==2&&args[0]=="--check-managed-policy")
         {
-            var remote=new RemotePolicy(true);var localAllowed=remote.Sync().GetAwaiter().GetResult();
-            File.WriteAllText(args[1],JsonSerializer.Serialize(new{remote=remote.Current!=null,revision=remote.Current?.Revision,revoked=remote.Current?.Revoked,localAllowed}));
+            var remote=new RemotePolicy(true);var changed=remote.Sync().GetAwaiter().GetResult();
+            File.WriteAllText(args[1],JsonSerializer.Serialize(new{remote=remote.Current!=null,revision=remote.Current?.Revision,revoked=remote.Current?.Revoked,localAllowed=changed}));
             return 0;
         }
         if(args.Length==2&&args[0]=="--install-managed-policy")
