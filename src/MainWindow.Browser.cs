@@ -23,7 +23,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shell;
 using System.Windows.Threading;
-using ClipboardApi = System.Windows.Clipboard;
 
 namespace BrowserSeguro;
 
