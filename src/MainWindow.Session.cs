@@ -123,10 +123,9 @@ namespace BrowserSeguro
                 }
                 else
                 {
-                    var store = new SecurityStore();
                     // A wrong password, or a null from Verify, leaves the gate in place; only
                     // exactly true opens the browser.
-                    if (store.Verify(value) == true) { status.Text = "Abrindo..."; await OpenBrowser(); }
+                    if (new SecurityStore().Verify(value) == true) { status.Text = "Abrindo..."; await OpenBrowser(); }
                     else status.Text = "A senha de acesso não confere.";
                 }
             }));
