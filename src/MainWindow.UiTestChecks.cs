@@ -64,12 +64,11 @@ namespace BrowserSeguro
                 Width = 1180;
                 Height = 780;
                 UpdateLayout();
-                var updatePolicy = remote;
-                var updateWindow = new RecoveryWindow(updatePolicy, _ => Task.CompletedTask);
-                updateWindow.Owner = this; updateWindow.Width = 320; updateWindow.Height = 240; updateWindow.Show(); updateWindow.UpdateLayout();
-                var recoveryScroll = (ScrollViewer)updateWindow.Content;
+                var recoveryWindow = new RecoveryWindow(remote, _ => Task.CompletedTask);
+                recoveryWindow.Owner = this; recoveryWindow.Width = 320; recoveryWindow.Height = 240; recoveryWindow.Show(); recoveryWindow.UpdateLayout();
+                var recoveryScroll = (ScrollViewer)recoveryWindow.Content;
                 Check(recoveryScroll.ScrollableHeight > 0 && ((FrameworkElement)recoveryScroll.Content).ActualWidth <= recoveryScroll.ViewportWidth + 1, "");
-                updateWindow.Close();
+                recoveryWindow.Close();
                 state = new State { Policy = new Policy { Corporate = true, Allowed = new[] { "example.com" } } };
                 await OpenBrowser();
                 var core = browser?.CoreWebView2;
@@ -332,7 +331,7 @@ namespace BrowserSeguro
                 address.Text = "https://outside.invalid/private?confidential=1";
                 NavigateAddress();
                 Check(SiteBlocked && browser.Visibility == Visibility.Hidden && address.Text == "" && Title == "Browser Seguro", "");
-                var policyLabel = (TextBlock)((ScrollViewer)((Decorator)policyBlockScreen).Child).Content;
+                var policyLabel = (TextBlock)((ScrollViewer)policyBlockScreen.Child).Content;
                 Check(policyLabel.Text == "Este site foi bloqueado pela política de segurança da empresa",
                     "tela de bloqueio contém a frase exata solicitada");
                 Sample("windows-policy-blocked");
@@ -378,15 +377,15 @@ namespace BrowserSeguro
                 UpdateLayout();
                 Check(address.ActualWidth >= 200, "barra mantém campo de endereço utilizável em janela compacta");
                 Check(address.ActualHeight <= 40, "barra usa campo compacto em uma única linha");
-                var optionsButton = (from button in Descendants(root).OfType<Button>() select button.ContextMenu).First(m => m != null);
-                optionsButton.IsOpen = true;
+                var optionsMenu = (from button in Descendants(root).OfType<Button>() select button.ContextMenu).First(m => m != null);
+                optionsMenu.IsOpen = true;
                 await Task.Delay(100);
-                optionsButton.UpdateLayout();
-                var menuBitmap = new RenderTargetBitmap((int)Math.Ceiling(optionsButton.ActualWidth), (int)Math.Ceiling(optionsButton.ActualHeight), 96, 96, PixelFormats.Pbgra32);
-                menuBitmap.Render(optionsButton);
+                optionsMenu.UpdateLayout();
+                var menuBitmap = new RenderTargetBitmap((int)Math.Ceiling(optionsMenu.ActualWidth), (int)Math.Ceiling(optionsMenu.ActualHeight), 96, 96, PixelFormats.Pbgra32);
+                menuBitmap.Render(optionsMenu);
                 var menuEncoder = new PngBitmapEncoder(); menuEncoder.Frames.Add(BitmapFrame.Create(menuBitmap));
                 using (var image = File.Create(Path.Combine(output, "windows-options-menu.png"))) menuEncoder.Save(image);
-                optionsButton.IsOpen = false;
+                optionsMenu.IsOpen = false;
                 Sample("windows-browser-compact");
                 Width = 1180;
                 UpdateLayout();
@@ -412,13 +411,13 @@ namespace BrowserSeguro
                         "página preservada e visível em " + size.width + "x" + size.height);
                     Sample("windows-browser-" + size.width + "x" + size.height);
                 }
-                var focusRoot = new Window { Title = "Teste de alternância", Width = 260, Height = 100 };
-                focusRoot.Owner = this;
-                focusRoot.Show();
-                focusRoot.Activate();
+                var otherWindow = new Window { Title = "Teste de alternância", Width = 260, Height = 100 };
+                otherWindow.Owner = this;
+                otherWindow.Show();
+                otherWindow.Activate();
                 await Task.Delay(150);
                 Check(browser?.CoreWebView2 == core, "trocar de janela não bloqueia a sessão");
-                focusRoot.Close(); Activate();
+                otherWindow.Close(); Activate();
                 lastNativeInput = NativeActivity.LastInputTick();
                 state.Policy.AllowHistory = true;
                 state.Policy.AllowPasswordSaving = true;
@@ -634,7 +633,7 @@ namespace BrowserSeguro
                     Width = size.Width; Height = size.Height; UpdateLayout(); historyPage.UpdateLayout();
                     Check(historyView.ActualWidth <= historyPage.ActualWidth && historyView.ActualHeight <= ((DockPanel)((ScrollViewer)historyPage.Content).Content).Height,
                         "history fits " + size.Width + "x" + size.Height);
-                    Check(((ScrollViewer)((Panel)historyView).Children[1]).ActualHeight >= 100, "history preserves readable list height at " + size.Width + "x" + size.Height);
+                    Check(((ScrollViewer)historyView.Children[1]).ActualHeight >= 100, "history preserves readable list height at " + size.Width + "x" + size.Height);
                     RenderTargetBitmap historyBitmap = new((int)historyPage.ActualWidth, (int)historyPage.ActualHeight, 96, 96, PixelFormats.Pbgra32);
                     historyBitmap.Render(historyPage); PngBitmapEncoder historyEncoder = new(); historyEncoder.Frames.Add(BitmapFrame.Create(historyBitmap));
                     using var historyImage = File.Create(Path.Combine(output, "windows-history-" + size.Width + ".png")); historyEncoder.Save(historyImage);
@@ -696,8 +695,8 @@ namespace BrowserSeguro
                 library.Preferences.LightMode = initialLightMode; ApplyAppearance(); ApplyChromeTheme();
 
                 CoreWebView2 menuPageTab = browser.CoreWebView2;
-                bool memoryIncognito = incognito;
-                bool memoryHistory = ActivePolicy.AllowHistory, memoryPasswords = ActivePolicy.AllowPasswordSaving, memoryDownloads = ActivePolicy.BlockDownloads;
+                bool savedIncognito = incognito;
+                bool savedHistory = ActivePolicy.AllowHistory, savedPasswords = ActivePolicy.AllowPasswordSaving, savedDownloads = ActivePolicy.BlockDownloads;
                 incognito = false;
                 ActivePolicy.AllowHistory = true; ActivePolicy.AllowPasswordSaving = true; ActivePolicy.BlockDownloads = false;
                 (string title, Action show)[] menuPages = new (string, Action)[]
@@ -727,8 +726,8 @@ namespace BrowserSeguro
                 }
                 Check(await menuPageTab.ExecuteScriptAsync("document.body.dataset.settingsPreserved") == "\"kept\"",
                     "opening and closing menu pages preserves the original page DOM state");
-                incognito = memoryIncognito;
-                ActivePolicy.AllowHistory = memoryHistory; ActivePolicy.AllowPasswordSaving = memoryPasswords; ActivePolicy.BlockDownloads = memoryDownloads;
+                incognito = savedIncognito;
+                ActivePolicy.AllowHistory = savedHistory; ActivePolicy.AllowPasswordSaving = savedPasswords; ActivePolicy.BlockDownloads = savedDownloads;
 
                 int testTabCount = tabs.Count;
                 await OpenRequestedLink("https://outside.invalid/from-mail", true);
